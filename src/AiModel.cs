@@ -36,7 +36,7 @@ public static class AiModel
     public static bool IsInstalled => Files.All(f => { var i = new FileInfo(Path.Combine(Dir, f.Local)); return i?.Exists == true && i.Length == f.Size; });
 
     // Atsisiunčia trūkstamus failus per laikiną .part failą ir tikrina SHA-256.
-    public static async Task DownloadAsync(IProgress<long> progress, CancellationToken ct)
+    public static async Task DownloadAsync(IProgress<long>? progress = null, CancellationToken ct = default)
     {
         Directory.CreateDirectory(Dir);
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };

@@ -240,7 +240,7 @@ public partial class App : Application
                 var bmp = Shell.Thumbnail(item, 256, flags);
                 sb.AppendLine($"{label}: hr=0x{Shell.LastHr:X8} bmp={(bmp == null ? "null" : bmp.PixelWidth + "x"
                     + bmp.PixelHeight)} {sw.ElapsedMilliseconds} ms");
-                var m = Shell.ReadMeta(item, withDimensions: false);
+                var m = Shell.ReadMeta(item, false);
                 sb.AppendLine($"   meta: taken={m.Taken} {m.Width}x{m.Height} cam={m.Camera}");
             });
             t.SetApartmentState(apt); t.Start(); t.Join();

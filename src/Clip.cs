@@ -116,7 +116,7 @@ public sealed class Clip : IDisposable
 
     private static float[] Preprocess(byte[] jpeg)
     {
-        var src = Indexer.Decode(jpeg);
+        var src = (BitmapSource)Indexer.Decode(jpeg);
         // Scales so the shorter side becomes 224; a 1000x600 image is scaled by 224/600 to about
         // 373x224 before the centre crop.
         double sf = Side / (double)Math.Min(src.PixelWidth, src.PixelHeight);

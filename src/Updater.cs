@@ -1,3 +1,4 @@
+using System.IO;
 using System.Timers;
 using System.Windows;
 

@@ -28,12 +28,12 @@ public static class Util
   /// Works on the DateTime as given, with no time-zone conversion; FromSec reverses it exactly to
   /// whole seconds.
   /// </summary>
-  public static long ToSec(DateTime d) => (long)(d - Epoch).TotalSeconds;
+  public static long ToSec(this DateTime d) => (long)(d - Epoch).TotalSeconds;
   public static DateTime FromSec(long s) => Epoch.AddSeconds(s);
   /// <summary>
   /// Sortable month key: March 2024 gives 202403.
   /// </summary>
-  public static int Ym(DateTime d) => d.Year * 100 + d.Month;
+  public static int Ym(this DateTime d) => d.Year * 100 + d.Month;
 
   public static string MonthName(int m)
   {
