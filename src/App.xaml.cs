@@ -121,12 +121,14 @@ public partial class App : Application
             Shutdown();
             return;
         }
-        // The loop stops one short of the end so every value-taking option can read e.Args[++i]; a
-        // flag such as --ai given as the last argument is therefore never seen, and a value-taking
-        // option given last is dropped.
-        for (int i = 0; i < e.Args.Length - 1; i++)
+        // Flags are read wherever they stand; a value-taking option given last has no value to read
+        // at e.Args[++i], so it is dropped.
+        for (int i = 0; i < e.Args.Length; i++)
             switch (e.Args[i])
             {
+                case "--ai": AiMode = true; break;
+                case "--settings": SettingsShot = true; break;
+                case var _ when i == e.Args.Length - 1: break;
                 case "--add": AddFolders.Add(e.Args[++i]); break;
                 case "--nav": NavKey = e.Args[++i]; break;
                 case "--search": Search = e.Args[++i]; break;
@@ -134,8 +136,6 @@ public partial class App : Application
                 // int.Parse throws on a non-numeric value, which stops startup because the handler
                 // below is not attached yet.
                 case "--wait": WaitSeconds = int.Parse(e.Args[++i]); break;
-                case "--ai": AiMode = true; break;
-                case "--settings": SettingsShot = true; break;
                 case "--lang": ForcedLang = e.Args[++i]; break;
             }
         L.Init(ForcedLang);
