@@ -31,6 +31,7 @@ public partial class MainWindow : Window
     PhotoItem? _anchor;                 // Shift+click ranges start here
     int _perRow;
     bool _treeBusy;
+    Task _loading = Task.CompletedTask; // the selected node's load
 
     bool DupView => _key is Library.Exact or Library.Similar;
 
@@ -74,6 +75,7 @@ public partial class MainWindow : Window
         _ = CheckUpdate();
         if (App.Search != null)
         {
+            await _loading;
             if (App.AiMode) { await aiStart; AiToggle.IsChecked = _ai.IsReady; }
             SearchBox.Text = App.Search;
             if (AiToggle.IsChecked == true) await AiSearch();
@@ -118,7 +120,7 @@ public partial class MainWindow : Window
     /// <summary>Builds the tree anew with fresh counts, keeping what was expanded and selected.</summary>
     void RefreshTree()
     {
-        var old = Nodes(Nav.ItemsSource as List<NavNode> ?? []).ToDictionary(n => n.Key);
+        var old = Nodes(Nav.ItemsSource as List<NavNode> ?? []).DistinctBy(n => n.Key).ToDictionary(n => n.Key);
         var tree = Library.Tree(_db);
         foreach (var n in Nodes(tree))
             if (old.TryGetValue(n.Key, out var o)) { n.IsExpanded = o.IsExpanded; n.IsSelected = o.IsSelected; }
@@ -154,9 +156,10 @@ public partial class MainWindow : Window
         _key = key;
         _aiQuery = null;
         _anchor = null;
-        _all = [];
+        _items = _all = [];
+        SelectionChanged();
         ExtrasButton.Visibility = DupView ? Visibility.Visible : Visibility.Collapsed;
-        _ = DupView ? LoadSets() : LoadNode(keep: false);
+        _loading = DupView ? LoadSets() : LoadNode(keep: false);
     }
 
     /// <summary>Loads the node's photos; with keep, a reload that holds on to the selection and
