@@ -399,12 +399,8 @@ public partial class MainWindow : Window
         DeleteButton.Content = L.T(cloud > 0 ? "Ištrinti" : "Ištrinti (į šiukšlinę)");
         Detail.Visibility = sel.Count == 1 ? Visibility.Visible : Visibility.Collapsed;
         if (sel.Count != 1) return;
-        var it = sel[0];
-        DetailImage.Source = it.Thumb;
-        DetailTip.Text = it.Tip;
-        DetailCamera.Text = Library.Camera(_db, it.Id) ?? "";
-        DetailVideo.Visibility = it.IsVideo ? Visibility.Visible : Visibility.Collapsed;
-        DetailCloud.Visibility = it.Cloud ? Visibility.Visible : Visibility.Collapsed;
+        Detail.DataContext = sel[0];
+        DetailCamera.Text = Library.Camera(_db, sel[0].Id) ?? "";
     }
 
     void Open_Click(object sender, RoutedEventArgs e) => OpenFiles(Selected());
