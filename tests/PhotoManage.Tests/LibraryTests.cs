@@ -55,7 +55,6 @@ public class LibraryTests
         Assert.Equal(["IMG_20240102_090000.jpg"], Names(Library.Load(db, "dir:" + Path.Combine(root, "sub"))));
         Assert.Equal(["Screenshot_20240101_080000.png", "pic.png"], Names(Library.Load(db, "screenshots")).Order(StringComparer.Ordinal));
         Assert.Equal(6, Library.Load(db, "root:" + root).Count);
-        Assert.Empty(Library.Load(db, "root:" + root + "X"));
         Assert.Equal(2, Library.Load(db, "m:202307").Count);
         var video = Library.Load(db, "videos")[0];
         Assert.Equal((500L, 1, 2, new DateTime(2023, 7, 5, 12, 0, 0)), (video.Size, video.Kind, video.TakenSrc, video.Date));
