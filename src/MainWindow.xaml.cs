@@ -30,7 +30,6 @@ public partial class MainWindow : Window
     string? _aiQuery;                   // set while AI results are shown
     PhotoItem? _anchor;                 // Shift+click ranges start here
     int _perRow;
-    bool _treeBusy;
     Task _loading = Task.CompletedTask; // the selected node's load
 
     bool DupView => _key is Library.Exact or Library.Similar;
@@ -124,9 +123,7 @@ public partial class MainWindow : Window
         var tree = Library.Tree(_db);
         foreach (var n in Nodes(tree))
             if (old.TryGetValue(n.Key, out var o)) { n.IsExpanded = o.IsExpanded; n.IsSelected = o.IsSelected; }
-        _treeBusy = true;
         Nav.ItemsSource = tree;
-        _treeBusy = false;
     }
 
     static IEnumerable<NavNode> Nodes(IEnumerable<NavNode> list) => list.SelectMany(n => Nodes(n.Children).Prepend(n));
@@ -148,7 +145,7 @@ public partial class MainWindow : Window
 
     void Nav_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
-        if (!_treeBusy && e.NewValue is NavNode { IsHeader: false } n && n.Key != _key) Show(n.Key);
+        if (e.NewValue is NavNode { IsHeader: false } n && n.Key != _key) Show(n.Key);
     }
 
     void Show(string key)
