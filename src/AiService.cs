@@ -114,7 +114,9 @@ public sealed class AiService
                 if (clip == null) return;
                 float[][] vecs;
                 try { vecs = clip.EmbedImages(part.Select(x => x.jpeg).ToList()); }
-                catch (Exception ex) { Db.Log("AI embed failed: " + ex.Message); vecs = new float[part.Length][]; }
+                // A failed chunk is embedded again one image at a time, so only an image that fails
+                // on its own is stored as a zero vector.
+                catch (Exception ex) { Db.Log("AI embed failed: " + ex.Message); vecs = part.Select(x => { try { return clip.EmbedImages([x.jpeg])[0]; } catch { return null; } }).ToArray(); }
                 var rows = part.Select((x, i) => (id: x.id, vec: vecs[i])).ToList();
 
                 _db.Write(c =>
