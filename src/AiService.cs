@@ -54,12 +54,11 @@ public sealed class AiService
             _wake.Set();
             w = _worker;
         }
-        // Join waits at most ten seconds; the model is disposed afterwards even if the worker has
-        // not finished.
-        w?.Join(10000);
+        // Join waits for the worker to finish its chunk, so the model is never disposed in use.
+        w?.Join();
         // Clearing the cache ties it to this model instance; vectors from another start are
-        // reread.
-        lock (_lock) { _clip?.Dispose(); _clip = null; _vectors.Clear(); }
+        // reread. The cache is cleared under its own lock, the one Search and LoadVectors take.
+        lock (_lock) { _clip?.Dispose(); _clip = null; lock (_vectors) _vectors.Clear(); }
         Progress?.Invoke("");
         StateChanged?.Invoke();
     }
@@ -134,10 +133,13 @@ public sealed class AiService
 
     public List<(long id, float score)> Search(string query, IReadOnlyCollection<long> scope)
     {
-        Clip clip;
-        lock (_lock) clip = _clip;
-        if (clip == null) return [];
-        var qv = clip.EmbedText(query);
+        float[] qv;
+        // The query is embedded under the lock, so Stop cannot dispose the model during it.
+        lock (_lock)
+        {
+            if (_clip == null) return [];
+            qv = _clip.EmbedText(query);
+        }
         LoadVectors();
         var sims = new List<(long id, float score)>(scope.Count);
         lock (_vectors)
