@@ -62,7 +62,7 @@ public partial class MainWindow : Window
 
     string Version => _updater.CurrentVersion ?? Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "";
 
-    // ============================ A. start, H. command line ============================
+    // ============================ start, command line ============================
 
     async void Window_Loaded(object sender, RoutedEventArgs e)
     {
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         await LoadNode(keep: true);
     }
 
-    // ============================ B. navigation ============================
+    // ============================ navigation ============================
 
     /// <summary>Builds the tree anew with fresh counts, keeping what was expanded and selected.</summary>
     void RefreshTree()
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
         else Select("all");
     }
 
-    // ============================ C. the grid ============================
+    // ============================ the grid ============================
 
     int PerRow() => Math.Max(1, (int)((Rows.ActualWidth - 30) / ViewSettings.I.CellSize));
 
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
 
     void Settings_Click(object sender, RoutedEventArgs e) => new SettingsDialog(_ai, Version) { Owner = this }.ShowDialog();
 
-    // ============================ E. search ============================
+    // ============================ search ============================
 
     void SetSearchHint()
     {
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { ShowPlaceholder(L.T("Paieška pagal turinį nepavyko: ") + ex.Message); }
     }
 
-    // ============================ F. selection ============================
+    // ============================ selection ============================
 
     List<PhotoItem> Selected() => _items.Where(p => p.IsSelected).OrderBy(p => p.Index).ToList();
 
@@ -487,7 +487,7 @@ public partial class MainWindow : Window
         else StatusText.Text = L.F("Perkelta failų: {0:N0} → {1}", res.Moved.Count, dest);
     }
 
-    // ============================ G. duplicates ============================
+    // ============================ duplicates ============================
 
     async Task LoadSets()
     {
