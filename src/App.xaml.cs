@@ -107,8 +107,8 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         // --aitest "q1|q2": đo model AI, xong thoát (không mở UI).
-        if (e.Args is [var kind, var q] && kind == "--diag") { Diag(q); Shutdown(); return; }
-        if (e.Args is [var atk, var queries] && atk == "--aitest") { AiTest(queries); Shutdown(); return; }
+        if (e.Args is ["--diag", var path]) { Diag(path); Shutdown(); return; }
+        if (e.Args is ["--aitest", var queries]) { AiTest(queries); Shutdown(); return; }
         if (e.Args is ["--aidownload"])
         {
             var sw = Stopwatch.StartNew();
