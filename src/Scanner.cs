@@ -37,7 +37,7 @@ public sealed class Scanner
         // Esami įrašai šiame aplanke
         var existing = new Dictionary<string, (long id, long size, long mtime, bool cloud)>(StringComparer.OrdinalIgnoreCase);
         using (var con = _db.Open())
-        using (var cmd = SqlExt.Cmd(con, "SELECT id,path,size,mtime,cloud FROM photos"))
+        using (var cmd = con.Cmd("SELECT id,path,size,mtime,cloud FROM photos"))
         using (var rd = cmd.ExecuteReader())
             while (rd.Read())
             {
@@ -134,16 +134,16 @@ public sealed class Scanner
             {
                 foreach (var id in chunk)
                 {
-                    SqlExt.Exec(c, "DELETE FROM photos WHERE id=@p0", [id]);
-                    SqlExt.Exec(c, "DELETE FROM thumbs WHERE id=@p0", [id]);
-                    SqlExt.Exec(c, "DELETE FROM embeddings WHERE id=@p0", [id]);
+                    c.Exec("DELETE FROM photos WHERE id=@p0", id);
+                    c.Exec("DELETE FROM thumbs WHERE id=@p0", id);
+                    c.Exec("DELETE FROM embeddings WHERE id=@p0", id);
                 }
             });
         foreach (var chunk in moved.Chunk(1000))
             _db.Write(c =>
             {
                 foreach (var (id, r) in chunk)
-                    SqlExt.Exec(c,
+                    c.Exec(
                         "UPDATE OR REPLACE photos SET path=@p0, folder=@p1, name=@p2, cloud=@p3 WHERE id=@p4",
                         r.Path, Path.GetDirectoryName(r.Path), Path.GetFileName(r.Path), r.Cloud ? 1 : 0, id);
             });
@@ -155,17 +155,17 @@ public sealed class Scanner
                 {
                     // A changed size or time clears hashes and indexing states and drops the
                     // thumbnail and vector, so the file is processed again.
-                    SqlExt.Exec(c, "UPDATE photos SET size=@p0, mtime=@p1, cloud=@p2, meta_state=0, thumb_state=0, dhash=NULL, chash=NULL WHERE id=@p3",
+                    c.Exec("UPDATE photos SET size=@p0, mtime=@p1, cloud=@p2, meta_state=0, thumb_state=0, dhash=NULL, chash=NULL WHERE id=@p3",
                         r.Size, r.Mtime, r.Cloud ? 1 : 0, id);
-                    SqlExt.Exec(c, "DELETE FROM thumbs WHERE id=@p0", [id]);
-                    SqlExt.Exec(c, "DELETE FROM embeddings WHERE id=@p0", [id]);
+                    c.Exec("DELETE FROM thumbs WHERE id=@p0", id);
+                    c.Exec("DELETE FROM embeddings WHERE id=@p0", id);
                 }
             });
         foreach (var chunk in cloudChanged.Chunk(1000))
             _db.Write(c =>
             {
                 foreach (var (id, cloud) in chunk)
-                    SqlExt.Exec(c, "UPDATE photos SET cloud=@p0, meta_state=CASE WHEN @p0=0 AND taken_src<>1 THEN 0 ELSE meta_state END WHERE id=@p1", cloud ? 1 : 0, id);
+                    c.Exec("UPDATE photos SET cloud=@p0, meta_state=CASE WHEN @p0=0 AND taken_src<>1 THEN 0 ELSE meta_state END WHERE id=@p1", cloud ? 1 : 0, id);
             });
 
         // Inserts come last, after moves have taken their paths, and OR IGNORE skips any path
