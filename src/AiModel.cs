@@ -33,7 +33,7 @@ public static class AiModel
     /// <summary>
     /// Only size is checked here; the hash is checked once, at download time.
     /// </summary>
-    public static bool IsInstalled => Files.All(f => { var i = new FileInfo(Path.Combine(Dir, f.Local)); return i?.Exists == true && i.Length == f.Size; });
+    public static bool IsInstalled => Files.All(f => { var i = new FileInfo(Path.Combine(Dir, f.Local)); return i.Exists && i.Length == f.Size; });
 
     // Atsisiunčia trūkstamus failus per laikiną .part failą ir tikrina SHA-256.
     public static async Task DownloadAsync(IProgress<long>? progress = null, CancellationToken ct = default)
@@ -48,7 +48,7 @@ public static class AiModel
             var have = new FileInfo(target);
             // A file already present at the expected size is counted as done without rehashing, so
             // progress still sums to TotalSize.
-            if (have?.Exists == true && have.Length == f.Size) { done += f.Size; progress?.Report(done); continue; }
+            if (have.Exists && have.Length == f.Size) { done += f.Size; progress?.Report(done); continue; }
             var part = target + ".part";
             // ResponseHeadersRead lets the body stream to disk instead of being buffered; the
             // vision model alone is about 350 MB.
