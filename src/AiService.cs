@@ -121,7 +121,7 @@ public sealed class AiService
                 _db.Write(c =>
                 {
                     foreach (var (id, vec) in rows)
-                        c.Exec("INSERT OR REPLACE INTO embeddings(id,vec) VALUES(@p0,@p1)", id, Clip.Pack(vec ?? new float[512]));
+                        c.Exec("INSERT OR REPLACE INTO embeddings(id,vec) VALUES(@p0,@p1)", id, Clip.Pack(vec ?? new float[Clip.Dim]));
                 });
             }
             // Counts runs after Flush so the remaining number includes the rows just written.
