@@ -55,7 +55,7 @@ public static class Duplicates
             else
             {
                 // Su debesies failais — grupuojama pagal vaizdo dhash.
-                foreach (var ss in by.Where(r => r.DHash != null).GroupBy(r => r.DHash!.Value.ToString()).Where(s => s.Count() > 1))
+                foreach (var ss in by.Where(r => r.DHash != null).GroupBy(r => r.DHash).Where(s => s.Count() > 1))
                 { groups++; foreach (var r in ss) map[r.Id] = groups; }
             }
         }
