@@ -205,7 +205,7 @@ public sealed class Indexer
 
         if (job.Thumb)
         {
-            BitmapSource? full = Shell.Thumbnail(shell, ThumbPx, 8);
+            BitmapSource? full = Shell.Thumbnail(shell, ThumbPx);
             if (full == null)
             {
                 _db.Write(c => c.Exec("UPDATE photos SET thumb_state=2 WHERE id=@p0", job.Id));
@@ -222,10 +222,9 @@ public sealed class Indexer
             _db.Write(c =>
             {
                 c.Exec("INSERT OR REPLACE INTO thumbs(id,jpeg) VALUES(@p0,@p1)", job.Id, jpg);
-                // fp may be null when the bitmap is smaller than 16×16. The "!" only silences the
-                // compiler, so null is stored.
+                // fp is null when the bitmap is smaller than 16×16, and then null is stored.
                 c.Exec("UPDATE photos SET thumb_state=1, dhash=@p0, aspect=@p1, fp=@p2 WHERE id=@p3",
-                       hash, aspect, fp!, job.Id);
+                       hash, aspect, fp, job.Id);
             });
 
             if (job.Item != null) Post(job.Item, Decode(jpg));
